@@ -140,17 +140,40 @@ public sealed partial class LapRecording
     {
         var s = Samples;
         if (s.Count == 0) return float.NaN;
-        // Distances outside the recorded range clamp to the first or last sample time.
-        if (dist <= s[0].Dist) return s[0].T;
-        if (dist >= s[^1].Dist) return s[^1].T;
-        int lo = 0, hi = s.Count - 1;
-        // Binary search for the pair of samples around dist; it assumes Dist never decreases
-        // across the samples.
-        while (hi - lo > 1) { int mid = (lo + hi) >> 1; if (s[mid].Dist <= dist) lo = mid; else hi = mid; }
-        float span = s[hi].Dist - s[lo].Dist;
-        // Samples at the same distance would divide by zero, so the lower sample's time is used.
-        float frac = span > 1e-5f ? (dist - s[lo].Dist) / span : 0f;
+        float frac = Bracket(x => x.Dist, dist, out int lo, out int hi);
         return s[lo].T + (s[hi].T - s[lo].T) * frac;
+    }
+
+    /// <summary>Amostra no tempo dado, com todas as colunas interpoladas entre as duas amostras à volta.</summary>
+    public TelemetrySample SampleAtTime(float t)
+    {
+        if (Samples.Count == 0) return default;
+        float frac = Bracket(x => x.T, t, out int lo, out int hi);
+        Span<float> a = stackalloc float[TelemetrySample.Columns.Length];
+        Span<float> b = stackalloc float[TelemetrySample.Columns.Length];
+        Samples[lo].WriteValues(a);
+        Samples[hi].WriteValues(b);
+        for (int i = 0; i < a.Length; i++) a[i] += (b[i] - a[i]) * frac;
+        return TelemetrySample.FromValues(a);
+    }
+
+    /// <summary>
+    /// The two samples around <paramref name="x"/> on a key that never decreases across the
+    /// samples, and the fraction of the way from lo to hi. Needs at least one sample.
+    /// </summary>
+    private float Bracket(Func<TelemetrySample, float> key, float x, out int lo, out int hi)
+    {
+        var s = Samples;
+        lo = 0;
+        hi = s.Count - 1;
+        // Values outside the recorded range clamp to the first or last sample.
+        if (x <= key(s[0])) { hi = 0; return 0f; }
+        if (x >= key(s[^1])) { lo = hi; return 0f; }
+        // Binary search for the pair of samples around x.
+        while (hi - lo > 1) { int mid = (lo + hi) >> 1; if (key(s[mid]) <= x) lo = mid; else hi = mid; }
+        float span = key(s[hi]) - key(s[lo]);
+        // Samples at the same key would divide by zero, so the lower sample is used.
+        return span > 1e-5f ? (x - key(s[lo])) / span : 0f;
     }
 
     /// <summary>Amostra interpolada para a distância.</summary>
