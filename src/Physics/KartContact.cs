@@ -24,7 +24,7 @@ public static class KartContact
     const float Damping = 3000f;         // N·s/m once the damper is fully in
     const float DampingRampM = 0.02f;    // the damper fades in over the first 2 cm, so a touch does not stick
 
-    public static float SpringForce(float depth) => Stiffness * MathF.Max(0f, depth);
+    public static float SpringForce(float depth) => Stiffness * depth;
 
     public static float DampingAt(float depth) => Damping * MathX.Clamp01(depth / DampingRampM);
 
@@ -47,7 +47,8 @@ public static class KartContact
         var sb = new Vector2(fb.Y, -fb.X);
         var d = centreA - centreB;
         depth = float.MaxValue;
-        foreach (var axis in new[] { fa, sa, fb, sb })
+        Span<Vector2> axes = stackalloc Vector2[] { fa, sa, fb, sb };
+        foreach (var axis in axes)
         {
             float ra = halfLengthA * MathF.Abs(Vector2.Dot(fa, axis)) + halfWidthA * MathF.Abs(Vector2.Dot(sa, axis));
             float rb = halfLengthB * MathF.Abs(Vector2.Dot(fb, axis)) + halfWidthB * MathF.Abs(Vector2.Dot(sb, axis));
@@ -55,6 +56,7 @@ public static class KartContact
             float overlap = ra + rb - MathF.Abs(dist);
             // One separating axis is enough: the rectangles are apart.
             if (overlap <= 0f) { depth = 0f; normal = Vector2.Zero; return false; }
+            // The axis of least overlap is the shortest way out, pointing from B towards A.
             if (overlap < depth)
             {
                 depth = overlap;

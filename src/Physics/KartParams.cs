@@ -24,7 +24,7 @@ public sealed class KartParams
     public TireParams RearTires { get; set; } = new() { RadiusM = 0.14f, NominalLoadN = 455f, InertiaKgM2 = 0.03f, PeakSlipAngleDeg = 5f };
 
     /// <summary>Speed (m/s) at the rev limiter through the gear ratio and the rear tyre radius.</summary>
-    public float TopSpeedAtLimiter => Engine.RevLimitRpm * MathX.RpmToRadS / MathF.Max(0.1f, GearRatio) * RearTires.RadiusM;
+    public float TopSpeedAtLimiter => Engine.RevLimitRpm * MathX.RpmToRadS / GearRatio * RearTires.RadiusM;
 
     /// <summary>Deep copy through the JSON form, so no part is shared with the original.</summary>
     public KartParams Clone() =>
