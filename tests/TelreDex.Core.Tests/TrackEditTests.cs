@@ -1,3 +1,5 @@
+using TelreDex.Core.Analysis;
+using TelreDex.Core.Physics;
 using TelreDex.Core.Tracks;
 using static TelreDex.Core.Tracks.TrackEdit;
 
@@ -19,6 +21,20 @@ public class TrackEditTests
             var d = def.Clone();
             SetBank(d, t, S0, S1, 5f, side, 0f);
             Assert.Equal(new[] { 0f, 0f, bank, bank, 0f }, d.Points.Take(5).Select(p => p.BankDeg));
+        }
+
+        // Rebuilt, Inside lowers the inside (right) edge of the turn and makes the lap faster; Outside lowers the outside edge.
+        var kart = new KartParams();
+        float flatLap = RacingLine.Compute(t, kart).LapTime;
+        foreach (var side in new[] { BankSide.Inside, BankSide.Outside })
+        {
+            var d = def.Clone();
+            SetBank(d, t, S0, S1, 6f, side, 0f);
+            var banked = Track.Build(d);
+            float s = t.ControlS[2], half = banked.HalfWidth[banked.Index(s)];
+            float rise = banked.SurfacePoint(s, -half).Y - banked.SurfacePoint(s, half).Y;
+            if (side == BankSide.Outside) Assert.True(rise > 0.1f, $"{rise}");
+            else Assert.True(rise < -0.1f && RacingLine.Compute(banked, kart).LapTime < flatLap, $"{rise}");
         }
     }
 
