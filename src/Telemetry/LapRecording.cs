@@ -53,9 +53,8 @@ public sealed partial class LapRecording
         sb.AppendLine($"# lap_time: {LapTime.ToString("0.0000", ci)}");
         sb.AppendLine($"# valid: {(Valid ? 1 : 0)}");
         sb.AppendLine($"# sectors: {string.Join(";", Sectors.Select(s => s.ToString("0.0000", ci)))}");
-        // The date is written without a culture setting, so it follows the current culture, while
-        // the parser reads it with the invariant culture.
-        sb.AppendLine($"# date: {Date:yyyy-MM-dd HH:mm:ss}");
+        // Invariant culture, as the parser reads it: the time separator stays a colon.
+        sb.AppendLine($"# date: {Date.ToString("yyyy-MM-dd HH:mm:ss", ci)}");
         sb.AppendLine(string.Join(",", TelemetrySample.Columns));
         Span<float> buf = stackalloc float[TelemetrySample.Columns.Length];
         foreach (var s in Samples)
