@@ -51,3 +51,63 @@ public sealed class TrackDefinition
     public TrackDefinition Clone() =>
         JsonSerializer.Deserialize<TrackDefinition>(JsonSerializer.Serialize(this, KartParams.JsonOptions), KartParams.JsonOptions)!;
 }
+
+/// <summary>Ponto de controle definido pelo utilizador (planta em X/Z, metros).</summary>
+public sealed class ControlPoint
+{
+    public float X { get; set; }
+    public float Z { get; set; }
+    /// <summary>Override da largura neste ponto; null = usa DefaultWidthM.</summary>
+    public float? Width { get; set; }
+    /// <summary>Cota do ponto, em metros.</summary>
+    public float Y { get; set; }
+    /// <summary>Inclinação transversal em graus (+ = inclina para a esquerda).</summary>
+    public float BankDeg { get; set; }
+
+    public ControlPoint() { }
+    public ControlPoint(float x, float z, float? width = null, float y = 0f, float bankDeg = 0f)
+    {
+        X = x;
+        Z = z;
+        Width = width;
+        Y = y;
+        BankDeg = bankDeg;
+    }
+}
+
+/// <summary>KERB ao longo de uma faixa em distância estacionária em metros. Side left/right é relativo à linha de centro.</summary>
+public sealed class KerbDef
+{
+    public float StartM { get; set; }
+    public float EndM { get; set; }
+    public string Side { get; set; } = "left";
+}
+
+/// <summary>
+/// Aderência por superfície (mu colocado no contacto). A relva penaliza também com resistência ao rolamento.
+/// </summary>
+public sealed class SurfaceGrip
+{
+    public float Asphalt { get; set; } = 1.00f;
+    public float Kerb { get; set; } = 0.95f;
+    public float Grass { get; set; } = 0.55f;
+    public float GrassRollingResistance { get; set; } = 0.06f;
+}
+
+public sealed class GeoReference
+{
+    public double OriginLat { get; set; }
+    public double OriginLon { get; set; }
+}
+
+/// <summary>Imagem de referência de fundo (ortofoto/mapa); não é geometria nem aderência.</summary>
+public sealed class BackgroundImage
+{
+    public string Path { get; set; } = "";
+    /// <summary>Metros por pixel da imagem.</summary>
+    public float MetersPerPixel { get; set; } = 0.25f;
+    public float OffsetX { get; set; }
+    public float OffsetZ { get; set; }
+    /// <summary>0..1; 0 desliga sem remover a imagem.</summary>
+    public float Opacity { get; set; } = 0.6f;
+}
