@@ -33,10 +33,10 @@ public sealed class AutoDriver
         // add a term that grows linearly past ~3° of sideslip.
         Vector3 velLocal = Vector3.Transform(kart.Velocity, Quaternion.Conjugate(kart.Orientation));
         // Below 3 m/s the sideslip angle is too noisy to use, so it is treated as zero.
-        float sprite = v > 3f ? MathF.Atan2(velLocal.X, MathF.Max(0.5f, velLocal.Z)) : 0f;   // low speed: no sideslip
-        const float kSprite0 = 0.05235988f;   // ≈3°
-        float damp = MathF.Max(0f, MathF.Abs(sprite) - kSprite0);
-        float desiredMech = rawMech + MathF.Sign(sprite) * damp * 0.9f;
+        float sideslip = v > 3f ? MathF.Atan2(velLocal.X, MathF.Max(0.5f, velLocal.Z)) : 0f;   // low speed: no sideslip
+        const float sideslipDeadband = 0.05235988f;   // ≈3°
+        float damp = MathF.Max(0f, MathF.Abs(sideslip) - sideslipDeadband);
+        float desiredMech = rawMech + MathF.Sign(sideslip) * damp * 0.9f;
         // Negated to match the sign convention of the steering input, and scaled by the ratio to
         // get steering-wheel degrees.
         float turnDeg = -desiredMech * kart.P.Steering.Ratio * MathX.Rad2Deg;
@@ -67,12 +67,12 @@ public sealed class AutoDriver
 
         // ---- STABILITY LIMITER: the reference speed ignores grip, so cut throttle near the limit ----
         // Three signals read from the model: steering demand, rear slip and sideslip angle.
-        float steerNec = MathF.Abs(_steerFiltered) / MathF.Max(1f, lockDeg);
+        float steerDemand = MathF.Abs(_steerFiltered) / MathF.Max(1f, lockDeg);
         // Indices 2 and 3 are taken to be the rear wheels.
         float rearSlip = 0.5f * (kart.Wheels[2].SlipRatio + kart.Wheels[3].SlipRatio);
-        float stabThr = (1f - 0.6f * MathX.SmoothStep(0.55f, 0.95f, steerNec))
+        float stabThr = (1f - 0.6f * MathX.SmoothStep(0.55f, 0.95f, steerDemand))
                         * MathX.Clamp01(1f - (rearSlip - 0.10f) * 5f)
-                        * (1f - 0.8f * MathX.SmoothStep(4f, 10f, MathF.Abs(sprite) * MathX.Rad2Deg));
+                        * (1f - 0.8f * MathX.SmoothStep(4f, 10f, MathF.Abs(sideslip) * MathX.Rad2Deg));
         // gated on speed: at crawl the rear slips legitimately and there should be no cut.
         thr = MathF.Min(thr, MathX.Lerp(1f, stabThr, MathX.SmoothStep(2.5f, 6f, v)));
 

@@ -298,7 +298,7 @@ public static class PhysicsBench
         // The starting speed is the one for 0.6 g on this radius, and never below 4 m/s. For R=12
         // it is sqrt(9.81·0.6·12) ≈ 8.4 m/s, and each clean window adds 0.25 m/s.
         float vT = MathF.Max(4f, MathF.Sqrt(9.81f * 0.6f * radius));
-        float upTo = 0, upVT = 0, upSteer = 0, upMin = 0, upBeta = 0;
+        float upG = 0, upVT = 0, upSteer = 0, upMin = 0, upBeta = 0;
         float winT = 0, winG = 0, winBeta = 0, maxErr = 0, minLoad = float.MaxValue;
         int n = 0;
         while (t < 240f)
@@ -334,7 +334,7 @@ public static class PhysicsBench
                 // 1.5 m. Leaving the circle, rolling over or turning against the circle ends the
                 // test, and the previous clean window stays as the result.
                 if (bad || n <= 0 || maxErr >= 1.5f) break;
-                upTo = winG / n;
+                upG = winG / n;
                 upVT = k.ForwardSpeed;
                 // Only the kart's last steering command is stored here, so the report gives the
                 // driver's input angle, not the angle the wheels actually reached.
@@ -352,7 +352,7 @@ public static class PhysicsBench
             }
         }
 
-        return (upTo, upVT * 3.6f, upSteer, upMin, upBeta);
+        return (upG, upVT * 3.6f, upSteer, upMin, upBeta);
     }
 
     static void SteerStatic(KartParams kp, BenchResult r)

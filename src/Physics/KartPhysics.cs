@@ -159,9 +159,9 @@ public sealed class KartPhysics
         }
         var ch = P.Chassis;
         float len = MathF.Max(0.3f, Wheels[0].StaticCenterBody.Z - Wheels[2].StaticCenterBody.Z);
-        float dotHeight = 0.5f * (h[0] + h[1]);
-        float itHeight = 0.5f * (h[2] + h[3]);
-        float pitch = (dotHeight - itHeight) / len;
+        float frontHeight = 0.5f * (h[0] + h[1]);
+        float rearHeight = 0.5f * (h[2] + h[3]);
+        float pitch = (frontHeight - rearHeight) / len;
         float roll = 0.5f * ((h[0] - h[1]) / MathF.Max(0.3f, ch.FrontTrackM)
                            + (h[2] - h[3]) / MathF.Max(0.3f, ch.RearTrackM));
         // Small-angle tilt: the slope is added as a vertical component and the frame is
@@ -175,8 +175,8 @@ public sealed class KartPhysics
         Orientation = Quaternion.Normalize(Quaternion.CreateFromRotationMatrix(m));
         // Height at the CG found by linear interpolation between the two axle heights along the
         // wheelbase.
-        float atDots = itHeight + (dotHeight - itHeight) * (-Wheels[2].StaticCenterBody.Z) / len;
-        Position = new Vector3(groundPoint.X, atDots, groundPoint.Z) + up * (ch.CgHeightM + 0.002f);
+        float groundAtCg = rearHeight + (frontHeight - rearHeight) * (-Wheels[2].StaticCenterBody.Z) / len;
+        Position = new Vector3(groundPoint.X, groundAtCg, groundPoint.Z) + up * (ch.CgHeightM + 0.002f);
     }
 
     // ---------------------------------------------------------------- chassis state
@@ -272,7 +272,7 @@ public sealed class KartPhysics
         var omegaW = Vector3.Transform(AngularVelocity, q);
 
         var F = new Vector3(0f, -_mass * 9.81f, 0f);
-        var Fprev = F;
+        var weight = F;
         var Tau = Vector3.Zero;
 
         if (_axleLift > 0f)
@@ -404,7 +404,7 @@ public sealed class KartPhysics
 
         // Gravity is subtracted so LocalAccel reports what an accelerometer on the body would
         // read; GLat and GLong derive from it.
-        var accelBody = Vector3.Transform((F - Fprev) / _mass, qInv);
+        var accelBody = Vector3.Transform((F - weight) / _mass, qInv);
         LocalAccel = accelBody;
         Velocity += F / _mass * dt;
         Position += Velocity * dt;
@@ -441,23 +441,23 @@ public sealed class KartPhysics
         _touchingNow.Clear();
         for (int b = 0; b < OtherCount && b < Others.Length; b++)
         {
-            ref var q2 = ref Others[b];
-            var c1 = new Vector2(q2.Position.X, q2.Position.Z);
-            var fw1 = q2.Forward;
+            ref var other = ref Others[b];
+            var c1 = new Vector2(other.Position.X, other.Position.Z);
+            var fw1 = other.Forward;
             var fw1b = new Vector2(fw1.X, fw1.Z);
             // Height gaps beyond 0.8 m or centres over 3 m apart skip the box test and clear any
             // ghost state.
-            if (MathF.Abs(q2.Position.Y - Position.Y) > 0.8f || Vector2.DistanceSquared(c2, c1) > 9f
-                || !KartContact.Overlap(c2, fw2, hl, hw, c1, fw1b, q2.HalfLength, q2.HalfWidth, out var normal, out float depth, out var cp))
-            { _ghost.Remove(q2.Id); continue; }
-            _touchingNow.Add(q2.Id);
+            if (MathF.Abs(other.Position.Y - Position.Y) > 0.8f || Vector2.DistanceSquared(c2, c1) > 9f
+                || !KartContact.Overlap(c2, fw2, hl, hw, c1, fw1b, other.HalfLength, other.HalfWidth, out var normal, out float depth, out var cp))
+            { _ghost.Remove(other.Id); continue; }
+            _touchingNow.Add(other.Id);
             // A kart first met already deeply overlapping is ignored until the two separate.
-            if (!_touching.Contains(q2.Id) && depth > 0.3f) _ghost.Add(q2.Id);
-            if (_ghost.Contains(q2.Id)) continue;
+            if (!_touching.Contains(other.Id) && depth > 0.3f) _ghost.Add(other.Id);
+            if (_ghost.Contains(other.Id)) continue;
             var contactW = new Vector3(cp.X, y, cp.Y);
             var normalW = new Vector3(normal.X, 0f, normal.Y);
             var velW = Velocity + Vector3.Cross(omegaW, contactW - Position);
-            var velO = q2.Velocity + Vector3.Cross(new Vector3(0f, q2.YawRate, 0f), contactW - q2.Position);
+            var velO = other.Velocity + Vector3.Cross(new Vector3(0f, other.YawRate, 0f), contactW - other.Position);
             var vr = velW - velO;
             vr.Y = 0f;
             float vn = Vector3.Dot(vr, normalW);
@@ -679,18 +679,18 @@ public sealed class KartPhysics
         // Bisection runs only when the tyre torque at the guess opposes the starting axle torque,
         // i.e. the explicit step pushed the axle past the speed where tyre force changes sign.
         if (t0 * c >= 0f) return guess;
-        float lo = guess - omega;
-        float k1 = ia * lo / dt - (t0 - kt * lo);
-        float li = omega, hi = guess;
+        float step = guess - omega;
+        float k1 = ia * step / dt - (t0 - kt * step);
+        float lo = omega, hi = guess;
         for (int it = 0; it < 16; it++)
         {
-            float mid = 0.5f * (li + hi);
+            float mid = 0.5f * (lo + hi);
             // The clutch torque is linearised about the guess with slope kc, so the bisection
             // solves for the axle alone with the engine side held at its coupled estimate.
-            if ((ia * (mid - omega) / dt - (k1 - kc * (mid - guess)) - AxleTyreTorque(in rl, in rr, mid)) * lo > 0f) hi = mid;
-            else li = mid;
+            if ((ia * (mid - omega) / dt - (k1 - kc * (mid - guess)) - AxleTyreTorque(in rl, in rr, mid)) * step > 0f) hi = mid;
+            else lo = mid;
         }
-        return 0.5f * (li + hi);
+        return 0.5f * (lo + hi);
     }
 
     float AxleTyreTorque(in WheelState rl, in WheelState rr, float omega)

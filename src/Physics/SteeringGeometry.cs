@@ -8,8 +8,9 @@ public static class SteeringGeometry
 {
     public const float RefWheelDeg = 15f;   // reference mean wheel angle for the Ackermann figure
 
-    /// <summary>Mechanism (steering) angle → (inner, outer) wheel angles, radians.</summary>
-    public static (float Inner, float Outer) WheelAngles(float swRad, float ratio, float beta)
+    /// <summary>Mechanism (steering) angle → (left, right) wheel angles, radians; a positive
+    /// angle turns left, so the left wheel is then the inner one.</summary>
+    public static (float Left, float Right) WheelAngles(float swRad, float ratio, float beta)
     {
         // The ratio is floored at 0.5 so a zero or tiny ratio cannot divide to infinity; only the
         // magnitude of the steering angle drives the rack travel.
@@ -42,11 +43,11 @@ public static class SteeringGeometry
         float rg = wheelbase / MathF.Tan(mean);                            // turn radius at the axle centre
         // Clamped at 0.05 so a turn radius smaller than half the track cannot flip the sign or
         // divide by zero.
-        float ri = MathF.Atan(wheelbase / MathF.Max(0.05f, rg - track * 0.5f));
-        float rO = MathF.Atan(wheelbase / (rg + track * 0.5f));
+        float idealInner = MathF.Atan(wheelbase / MathF.Max(0.05f, rg - track * 0.5f));
+        float idealOuter = MathF.Atan(wheelbase / (rg + track * 0.5f));
         // The ideal difference is floored at 1e-5 so a near-zero mean angle doesn't blow the
         // percentage up.
-        return (inner - outer) / MathF.Max(1e-5f, ri - rO) * 100f;
+        return (inner - outer) / MathF.Max(1e-5f, idealInner - idealOuter) * 100f;
     }
 
     private static readonly Dictionary<(float, float, float, float), float> Cache = new();

@@ -83,9 +83,9 @@ public sealed class TireModel
         // zero.
         if (mag < 1e-7f)
             return;
-        float set = fz * Shape(mag) * LoadFactor(fz) * grip;
-        fx = P.MuLongitudinal * set * (cs / mag);
-        fy = -P.MuLateral * set * (cp / mag);   // lateral force opposes the slip
+        float force = fz * Shape(mag) * LoadFactor(fz) * grip;
+        fx = P.MuLongitudinal * force * (cs / mag);
+        fy = -P.MuLateral * force * (cp / mag);   // lateral force opposes the slip
     }
 
     /// <summary>Lateral slip normalized to the peak slip angle (±1 at the peak).</summary>

@@ -17,8 +17,8 @@ public static class GeoImport
         if (pts.Count < 4) throw new InvalidDataException("Não encontrei um caminho com pelo menos 4 pontos no arquivo.");
         // Only GPX input is smoothed, since KML paths are usually drawn by hand rather than
         // recorded.
-        bool hasAlt = ext == ".gpx";
-        return FromLatLon(pts, Path.GetFileNameWithoutExtension(path), widthM, spacingM, smooth: hasAlt);
+        bool isGpx = ext == ".gpx";
+        return FromLatLon(pts, Path.GetFileNameWithoutExtension(path), widthM, spacingM, smooth: isGpx);
     }
 
     static List<(double, double, double)> ParseKml(XDocument doc)

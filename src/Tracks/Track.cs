@@ -215,14 +215,14 @@ public sealed class Track : ISurface
 
     private float W(ControlPoint p) => p.Width ?? Def.DefaultWidthM;
 
-    // Centripetal Catmull-Rom (alpha=0.5), knot = (d^2)^KerbInsetM: evita loops e
+    // Centripetal Catmull-Rom (alpha=0.5), knot = (d^2)^0.25: evita loops e
     // auto-interseccao perto de pontos de controle proximos.
     private static Vector2 CatmullRomCentripetal(Vector2 p0, Vector2 p1, Vector2 p2, Vector2 p3, float u)
     {
-        // The exponent is KerbInsetM, which is 0.25, applied to squared distance. That is
-        // distance^0.5, the centripetal alpha. The 1e-3 floor keeps coincident control points from
-        // producing zero knot spans and division by zero.
-        static float Knot(Vector2 a, Vector2 b) => MathF.Max(1e-3f, MathF.Pow(Vector2.DistanceSquared(a, b), KerbInsetM));
+        // The exponent 0.25 applies to squared distance. That is distance^0.5, the centripetal
+        // alpha. The 1e-3 floor keeps coincident control points from producing zero knot spans
+        // and division by zero.
+        static float Knot(Vector2 a, Vector2 b) => MathF.Max(1e-3f, MathF.Pow(Vector2.DistanceSquared(a, b), 0.25f));
         float t0 = 0f;
         float t1 = t0 + Knot(p0, p1);
         float t2 = t1 + Knot(p1, p2);

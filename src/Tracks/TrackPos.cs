@@ -7,9 +7,9 @@ public struct TrackPos
 {
     public int Seg;
     /// <summary>
-    /// The integer part of U is the segment index and the fractional part is t within the segment.
+    /// U is the fraction of the way along segment Seg, from 0 at its start to 1 at its end.
     /// </summary>
-    public float U;        // paramètre monotone continu (segIndex + t)
+    public float U;        // fraction dans le segment Seg (0..1)
     public float S;        // abscisse curviligne depuis départ (m), dans [0, Length)
     public float D;        // déport latéral signé (+ = gauche)
     /// <summary>
