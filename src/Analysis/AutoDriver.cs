@@ -24,7 +24,7 @@ public sealed class AutoDriver
         // ---- LATERAL: pursuit on the racing line — the lookahead scales with speed --------
         float ahead = MathX.Clamp(1.2f + 0.24f * v, 2f, 9f) / (1f + 4f * curv);
         var target = line.PointAhead(_idx, MathF.Max(1.8f, ahead));
-        var b = Vector3.Transform(target - pos, System.Numerics.Quaternion.Conjugate(kart.Orientation));
+        var b = Vector3.Transform(target - pos, Quaternion.Conjugate(kart.Orientation));
         float headErr = MathF.Atan2(b.X, b.Z);
         // pure-pursuit on the mechanism angle: δ_mech = atan(2·L·sin η / Ld).
         float rawMech = MathF.Atan(2f * MathF.Sin(headErr) / MathF.Max(0.5f, MathF.Sqrt(b.X * b.X + b.Z * b.Z))

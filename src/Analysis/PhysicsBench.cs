@@ -144,7 +144,7 @@ public static class PhysicsBench
             ? r.Skid25G
             : 1f);                                             // referência: g do skidpad de R=25 m
         r.TrailLatG = latG;
-        float vT = MathF.Sqrt(latG * 9.81f * tR);
+        float vT = MathF.Sqrt(latG * MathX.Gravity * tR);
         var flat = new FlatSurface();
         for (int i = 0; i < r.TrailPedals.Length; i++)
             (r.TrailDecelG[i], r.TrailBetaDeg[i], r.TrailSpin[i]) =
@@ -226,7 +226,7 @@ public static class PhysicsBench
         r.BrakeTime = t;
         // The average g is the entry speed over the stop time. For example, 13.9 m/s stopping in
         // 2.0 s gives 0.71 g.
-        r.BrakeAvgG = v0 / MathF.Max(0.01f, t) / 9.81f;
+        r.BrakeAvgG = v0 / MathF.Max(0.01f, t) / MathX.Gravity;
         r.BrakePeakG = peak;
         r.BrakeLocked = locked;
 
@@ -266,7 +266,7 @@ public static class PhysicsBench
         }
 
         r.BrakeAbsDist = Vector3.Distance(a0, ka.Position);
-        r.BrakeAbsAvgG = v0a / MathF.Max(0.01f, tA) / 9.81f;
+        r.BrakeAbsAvgG = v0a / MathF.Max(0.01f, tA) / MathX.Gravity;
     }
 
     static void CoastDown(KartParams kp, BenchResult r)
@@ -297,7 +297,7 @@ public static class PhysicsBench
         float t = 0;
         // The starting speed is the one for 0.6 g on this radius, and never below 4 m/s. For R=12
         // it is sqrt(9.81·0.6·12) ≈ 8.4 m/s, and each clean window adds 0.25 m/s.
-        float vT = MathF.Max(4f, MathF.Sqrt(9.81f * 0.6f * radius));
+        float vT = MathF.Max(4f, MathF.Sqrt(MathX.Gravity * 0.6f * radius));
         float upG = 0, upVT = 0, upSteer = 0, upMin = 0, upBeta = 0;
         float winT = 0, winG = 0, winBeta = 0, maxErr = 0, minLoad = float.MaxValue;
         int n = 0;
@@ -409,10 +409,10 @@ public static class PhysicsBench
             // The kart counts as spun once it turns more than 25° beyond the entry slip or tips
             // up. The deceleration so far is still returned.
             if (dev > 25f || k.Up.Y < 0.5f)
-                return ((v0 - k.ForwardSpeed) / MathF.Max(0.05f, t2) / 9.81f, maxDev, true);
+                return ((v0 - k.ForwardSpeed) / MathF.Max(0.05f, t2) / MathX.Gravity, maxDev, true);
         }
 
-        return ((v0 - k.ForwardSpeed) / MathF.Max(0.05f, t2) / 9.81f, maxDev, false);
+        return ((v0 - k.ForwardSpeed) / MathF.Max(0.05f, t2) / MathX.Gravity, maxDev, false);
     }
 
     sealed class CircleDriver

@@ -91,7 +91,7 @@ public sealed class RacingLine
     {
         float fRr = (k.FrontTires.RollingResistance + k.RearTires.RollingResistance) * 0.5f;
         float fAero = 0.5f * k.Aero.AirDensity * k.Aero.CdA * v * v;
-        float fRoll = fRr * k.Chassis.MassKg * 9.81f;
+        float fRoll = fRr * k.Chassis.MassKg * MathX.Gravity;
         return fAero + fRoll;
     }
 
@@ -197,9 +197,9 @@ public sealed class RacingLine
         float vMax = kart.TopSpeedAtLimiter * 0.995f;
         rl.TopSpeed = vMax;
 
-        float aLatG = mu * 9.81f;
+        float aLatG = mu * MathX.Gravity;
         // traction arrière (essieu moteur), avec un peu de charge dynamique
-        float mtg = kart.RearTires.MuLongitudinal * 9.81f * (1f - kart.Chassis.FrontWeightPercent / 100f) * 1.05f;
+        float mtg = kart.RearTires.MuLongitudinal * MathX.Gravity * (1f - kart.Chassis.FrontWeightPercent / 100f) * 1.05f;
 
         // distance aux nœuds (fermés)
         var ds = new float[n];
@@ -219,7 +219,7 @@ public sealed class RacingLine
             float ct = MathF.Cos(th), st = MathF.Sin(th);
             // The lateral limit is floored at 20 % of the flat-ground value, and the denominator
             // at 0.3, so that steep banking cannot produce a negative or infinite limit.
-            aLatI[i] = MathF.Max(0.2f * aLatG, 9.81f * (st + mu * ct) / MathF.Max(0.3f, ct - mu * st));
+            aLatI[i] = MathF.Max(0.2f * aLatG, MathX.Gravity * (st + mu * ct) / MathF.Max(0.3f, ct - mu * st));
             grade[i] = (rl.Pos[(i + 1) % n].Y - rl.Pos[i].Y) / ds[i];
         }
 
@@ -247,8 +247,8 @@ public sealed class RacingLine
                 float u = MathX.Clamp01(sp[i] * sp[i] * MathF.Abs(rl.Curv[i]) / aLatI[i]);
                 // When slowing down, drag, rolling resistance and uphill grade all add to the
                 // braking deceleration.
-                float decMax = brkG * 9.81f * MathF.Sqrt(MathF.Max(0f, 1f - u * u))
-                    + ResistForce(kart, sp[i]) / m + 9.81f * grade[prev];
+                float decMax = brkG * MathX.Gravity * MathF.Sqrt(MathF.Max(0f, 1f - u * u))
+                    + ResistForce(kart, sp[i]) / m + MathX.Gravity * grade[prev];
                 float back = MathF.Sqrt(MathF.Max(0f, sp[i] * sp[i] + 2f * decMax * ds[prev]));
                 // Each pass can only lower speeds, so running both passes keeps the result at or
                 // below every limit.
@@ -264,7 +264,7 @@ public sealed class RacingLine
             float u = MathX.Clamp01(v[i] * v[i] * MathF.Abs(rl.Curv[i]) / aLatI[i]);
             // accélération bornée par la traction de l'essieu arrière
             float accMax = MathF.Min(mtg, (DriveForce(kart, v[i]) - ResistForce(kart, v[i])) / m);
-            accMax = (accMax) * MathF.Sqrt(MathF.Max(0f, 1f - u * u)) - 9.81f * grade[i];
+            accMax = accMax * MathF.Sqrt(MathF.Max(0f, 1f - u * u)) - MathX.Gravity * grade[i];
             float fwd = MathF.Sqrt(MathF.Max(0f, v[i] * v[i] + 2f * accMax * ds[i]));
             if (fwd < v[nxt]) v[nxt] = fwd;
         }
@@ -287,9 +287,9 @@ public sealed class RacingLine
             float dec = (v[nxt] * v[nxt] - v[i] * v[i]) / (2f * ds[i]);
             // A node is classed as Brake below −0.08 g and as Throttle above +0.03 g. At about
             // vMax, a flat speed still counts as throttle.
-            rl.Phase[i] = dec < -0.08f * 9.81f   // > 8 % de g de freinage → phase de frein
+            rl.Phase[i] = dec < -0.08f * MathX.Gravity   // > 8 % de g de freinage → phase de frein
                 ? LinePhase.Brake
-                : dec > 0.03f * 9.81f
+                : dec > 0.03f * MathX.Gravity
                     ? LinePhase.Throttle
                     : v[i] >= vMax * 0.99f ? LinePhase.Throttle : LinePhase.Coast;
             rl.Time[i] = t;

@@ -41,15 +41,14 @@ public sealed class KartPhysics
         float lr = c.WheelbaseM * front;
         float zcg = c.CgHeightM;
 
-        float gStatic = 9.81f;
         // Static spring deflection per corner: half the axle's weight over corner stiffness; e.g.
         // 160 kg, 42 % front, 30 kN/m gives about 11 mm.
-        float defFront = _mass * gStatic * front * 0.5f / MathF.Max(1000f, c.FrontCornerStiffness);
-        float defRear = _mass * gStatic * (1f - front) * 0.5f / MathF.Max(1000f, c.RearCornerStiffness);
+        float defFront = _mass * MathX.Gravity * front * 0.5f / MathF.Max(1000f, c.FrontCornerStiffness);
+        float defRear = _mass * MathX.Gravity * (1f - front) * 0.5f / MathF.Max(1000f, c.RearCornerStiffness);
         float rF = p.FrontTires.RadiusM, rR = p.RearTires.RadiusM;
 
         // Frame torsion stiffness, N·m/deg -> N·m/rad.
-        _kTwist = MathF.Max(0f, c.FrameTorsionNmPerDeg) * (180f / MathF.PI);
+        _kTwist = MathF.Max(0f, c.FrameTorsionNmPerDeg) * MathX.Rad2Deg;
         _frontHalfMass = _mass * MathX.Clamp(c.FrameFrontMassPercent / 100f, 0f, 0.6f);
 
         _armBeta = SteeringGeometry.ArmAngle(p);
@@ -89,7 +88,7 @@ public sealed class KartPhysics
                 var st = p.Steering;
                 Vector3 hub = w.StaticCenterBody - new Vector3(0, w.Radius, 0);
                 w.KingpinPointBody = hub + new Vector3(-sgn * scrub, 0f, st.CasterTrailM);
-                float th = st.KingpinInclinationDeg * (MathF.PI / 180f), tc = st.CasterDeg * (MathF.PI / 180f);
+                float th = st.KingpinInclinationDeg * MathX.Deg2Rad, tc = st.CasterDeg * MathX.Deg2Rad;
                 w.KingpinAxisBody = Vector3.Normalize(new Vector3(-sgn * MathF.Tan(th), 1f, -MathF.Tan(tc)));
             }
             // A wheel never yet placed on the surface starts its hint fresh rather than with a
@@ -122,7 +121,7 @@ public sealed class KartPhysics
         FrameTwist = 0f;
         FrameTwistRate = 0f;
         _rearLoadL = _rearLoadR = 0f;
-        EngineOmega = P.Engine.IdleRpm * (2f * MathF.PI / 60f);
+        EngineOmega = P.Engine.IdleRpm * MathX.RpmToRadS;
         LimiterActive = false;
         Reverse = false;
         _reverseHold = 0f;
@@ -213,13 +212,13 @@ public sealed class KartPhysics
     public float EngineRpm => EngineOmega * 60f / (2f * MathF.PI);
     public float Heading => MathX.Heading(Forward);
     public float YawRate => AngularVelocity.Y;
-    public float GLat => LocalAccel.X / 9.81f;
-    public float GLong => LocalAccel.Z / 9.81f;
+    public float GLat => LocalAccel.X / MathX.Gravity;
+    public float GLong => LocalAccel.Z / MathX.Gravity;
     public TireModel FrontTireModel => _front;
     public TireModel RearTireModel => _rear;
 
-    Vector3[] _collisionPoints = System.Array.Empty<Vector3>();
-    SurfaceHint[] _collisionHints = System.Array.Empty<SurfaceHint>();
+    Vector3[] _collisionPoints = Array.Empty<Vector3>();
+    SurfaceHint[] _collisionHints = Array.Empty<SurfaceHint>();
     float _mass;
     Vector3 _inertia;
     Vector3 _invInertia;
@@ -235,10 +234,10 @@ public sealed class KartPhysics
     public float FrameTwist, FrameTwistRate;
 
     /// <summary>Nearby karts to collide with; the first <see cref="OtherCount"/> entries are used.</summary>
-    public OtherKart[] Others = System.Array.Empty<OtherKart>();
-    readonly System.Collections.Generic.HashSet<int> _touching = new();
-    readonly System.Collections.Generic.HashSet<int> _touchingNow = new();
-    readonly System.Collections.Generic.HashSet<int> _ghost = new();
+    public OtherKart[] Others = Array.Empty<OtherKart>();
+    readonly HashSet<int> _touching = new();
+    readonly HashSet<int> _touchingNow = new();
+    readonly HashSet<int> _ghost = new();
     public int OtherCount;
     public int KartContacts;
     public float LastKartImpact;
@@ -258,8 +257,8 @@ public sealed class KartPhysics
     /// </summary>
     public void Step(float dt, in KartControls controls, ISurface surface)
     {
-        float maxSteerRad = P.Steering.LockDeg * (MathF.PI / 180f);
-        SteeringWheelAngle = MathX.Clamp(-controls.SteerDeg * (MathF.PI / 180f), -maxSteerRad, maxSteerRad);
+        float maxSteerRad = P.Steering.LockDeg * MathX.Deg2Rad;
+        SteeringWheelAngle = MathX.Clamp(-controls.SteerDeg * MathX.Deg2Rad, -maxSteerRad, maxSteerRad);
         Throttle = MathX.Clamp01(controls.Throttle);
         Brake = MathX.Clamp01(controls.Brake);
         UpdateReverse(dt);
@@ -271,7 +270,7 @@ public sealed class KartPhysics
         var qInv = Quaternion.Conjugate(q);
         var omegaW = Vector3.Transform(AngularVelocity, q);
 
-        var F = new Vector3(0f, -_mass * 9.81f, 0f);
+        var F = new Vector3(0f, -_mass * MathX.Gravity, 0f);
         var weight = F;
         var Tau = Vector3.Zero;
 
@@ -330,15 +329,15 @@ public sealed class KartPhysics
             // SAT: the lateral force acts a pneumatic trail behind the contact patch.
             if (w.IsFront)
             {
-                var pr = System.Numerics.Vector3.Transform(w.ContactWorld - Position, qInv) - w.KingpinPointBody;
+                var pr = Vector3.Transform(w.ContactWorld - Position, qInv) - w.KingpinPointBody;
                 float trail = P.FrontTires.PneumaticTrailM * TrailFactor(w.CombinedSlip);
                 // The lateral force acts one pneumatic trail behind the patch, while longitudinal
                 // and vertical forces act at the patch itself.
                 var pc = pr - w.ForwardBody * trail;
-                var fLat = System.Numerics.Vector3.Transform(latForceW, qInv);
-                var fLong = System.Numerics.Vector3.Transform(tireForceW, qInv);
-                float tq = System.Numerics.Vector3.Dot(System.Numerics.Vector3.Cross(pr, fLong), w.KingpinAxisBody)
-                         + System.Numerics.Vector3.Dot(System.Numerics.Vector3.Cross(pc, fLat), w.KingpinAxisBody);
+                var fLat = Vector3.Transform(latForceW, qInv);
+                var fLong = Vector3.Transform(tireForceW, qInv);
+                float tq = Vector3.Dot(Vector3.Cross(pr, fLong), w.KingpinAxisBody)
+                         + Vector3.Dot(Vector3.Cross(pc, fLat), w.KingpinAxisBody);
                 w.KingpinTorque = tq;
                 kpMoment += tq;
             }
@@ -404,8 +403,7 @@ public sealed class KartPhysics
 
         // Gravity is subtracted so LocalAccel reports what an accelerometer on the body would
         // read; GLat and GLong derive from it.
-        var accelBody = Vector3.Transform((F - weight) / _mass, qInv);
-        LocalAccel = accelBody;
+        LocalAccel = Vector3.Transform((F - weight) / _mass, qInv);
         Velocity += F / _mass * dt;
         Position += Velocity * dt;
 
@@ -778,7 +776,7 @@ public sealed class KartPhysics
         float engFric = eng.FrictionNm + eng.FrictionNmPerKrpm * engRpm / 1000f;
         float engineTorque = th * engTq - (1f - th) * engFric; // engine-side, before the clutch
         float dEngineTorqueDOmega
-            = -(1f - th) * eng.FrictionNmPerKrpm / 1000f * (60f / (2f * MathF.PI));
+            = -(1f - th) * eng.FrictionNmPerKrpm / 1000f * MathX.RadSToRpm;
 
         float shaftRel = EngineOmega - gear * RearAxleOmega;
         float clutchCap = drv.ClutchMaxTorqueNm * MathX.SmoothStep(drv.ClutchEngageRpm, drv.ClutchLockRpm, engRpm);
@@ -842,7 +840,6 @@ public sealed class KartPhysics
             if (minAxleOmega > 0f)
                 RearAxleOmega = MathF.Max(RearAxleOmega, MathF.Min(minAxleOmega, preBrake));
         }
-        // The engine is clamped at zero and never turns backwards.
         if (EngineOmega < 0) EngineOmega = 0; // the engine never turns backwards
 
         EngineTorque = engineTorque;

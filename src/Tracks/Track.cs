@@ -86,7 +86,7 @@ public sealed class Track : ISurface
                 // Interpolated width is never allowed below 2 m. A Catmull-Rom overshoot between
                 // very different widths could otherwise produce a zero or negative width.
                 wH.Add(MathF.Max(2f, CatmullRomUniform(W(p0), W(p1), W(p2), W(p3), u)));
-                bank.Add(CatmullRomUniform(p0.BankDeg, p1.BankDeg, p2.BankDeg, p3.BankDeg, u) * (-MathF.PI / 180f));   // BankDeg + baixa a esquerda
+                bank.Add(CatmullRomUniform(p0.BankDeg, p1.BankDeg, p2.BankDeg, p3.BankDeg, u) * -MathX.Deg2Rad);   // BankDeg + baixa a esquerda
             }
         }
 
